@@ -69,7 +69,7 @@ namespace SyvaRio
             Texture2D texture = null;
             try
             {
-                byte[] file = EmbeddedAssets.Read(IconResource);
+                byte[] file = EmbeddedAssets.Read(EmbeddedAssets.ShopIcon);
                 if (file != null)
                 {
                     var decoded = new Texture2D(2, 2, TextureFormat.RGBA32, true);
