@@ -122,6 +122,7 @@ public static class Start
                 if (StoreGui.instance.m_selectedItem == null)
                 {
                     System.Console.WriteLine("Haldor does not offer " + rest);
+                    break;
                 }
                 StoreGui.instance.BuySelectedItem();
                 break;

@@ -31,19 +31,14 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
+        // The loader orders plugins by these; the stand-in's host loads the mods first itself.
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
         public string Location { get; internal set; }
     }
@@ -53,7 +48,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = metadata, Instance = this, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Instance = this, Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Chainloader.PluginInfos[metadata.GUID] = Info;
         }

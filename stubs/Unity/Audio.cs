@@ -86,7 +86,7 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation
+    public class UnityWebRequestAsyncOperation
     {
     }
 

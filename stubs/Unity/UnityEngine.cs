@@ -244,11 +244,6 @@ namespace UnityEngine
         }
     }
 
-    public class AsyncOperation
-    {
-        public bool isDone => true;
-    }
-
     // The stand-in's own main loop, which the start and the tests drive: a frame runs Update on every
     // live behaviour, then a step of each coroutine, advances the time and clears the frame's input.
     public static class Engine
