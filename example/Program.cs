@@ -26,7 +26,7 @@ public static class Start
   type TEXT              text typed in one frame
   use N                  hotbar key N
   equip X Y              use the item at X,Y from the inventory
-  frames N               N more frames
+  frames N               N frames
   spawn                  the player spawns
   chest NAME TYPE        an item into the chest
   quickstack | restock | storeall | sort | trash [NAME...]   Quick Stack Store (trash flags NAME first)
