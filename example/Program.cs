@@ -108,8 +108,7 @@ public static class Start
                 Localization.instance.SetLanguage(words[1]);
                 break;
             case "config":
-                ConfigFile config = Chainloader.PluginInfos["mivorio.dualhotbar"].Instance.Config;
-                config.Entries.First(entry => entry.Definition.Key == words[1]).SetSerializedValue(string.Join(" ", words.Skip(2)));
+                Setting(words[1]).SetSerializedValue(string.Join(" ", words.Skip(2)));
                 break;
             case "shop":
                 foreach (Trader.TradeItem offer in StoreGui.instance.m_trader.GetAvailableItems())
@@ -169,6 +168,12 @@ public static class Start
                 return;
         }
         Engine.Frame();
+    }
+
+    // A setting of the plugin, as the loader keeps it.
+    public static ConfigEntryBase Setting(string key)
+    {
+        return Chainloader.PluginInfos["mivorio.dualhotbar"].Instance.Config.Entries.First(entry => entry.Definition.Key == key);
     }
 
     private static ItemDrop.ItemData Item(string name, string type)

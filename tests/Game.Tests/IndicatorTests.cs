@@ -1,8 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -21,9 +19,6 @@ public class IndicatorTests
     private static List<RectTransform> Buttons() =>
         Traverse.Create(Bar.GetComponent<HotkeyBar>()).Field("m_elements").GetValue<IList>().Cast<object>()
             .Select(element => (RectTransform)Traverse.Create(element).Field("m_go").GetValue<GameObject>().transform).ToList();
-
-    private static ConfigEntryBase Setting(string key) =>
-        Chainloader.PluginInfos["mivorio.dualhotbar"].Instance.Config.Entries.First(entry => entry.Definition.Key == key);
 
     [Fact]
     public void AfterASwapTheMarkerIsOnTheSecondSquare()
@@ -84,8 +79,8 @@ public class IndicatorTests
         finally
         {
             ZInput.m_gamepadActive = false;
-            Setting("ShowSquares").BoxedValue = true;
-            Setting("ShowKeyButton").BoxedValue = true;
+            Start.Setting("ShowSquares").BoxedValue = true;
+            Start.Setting("ShowKeyButton").BoxedValue = true;
         }
     }
 

@@ -1,6 +1,4 @@
 using System.Linq;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using Xunit;
 
 public class SwapTests
@@ -62,7 +60,6 @@ public class SwapTests
     public void TheSwapKeyFollowsItsSettingAndTypedLessSwaps()
     {
         Player player = BarWithSwordAndAxe();
-        ConfigEntryBase swapKey = Chainloader.PluginInfos["mivorio.dualhotbar"].Instance.Config.Entries.First(entry => entry.Definition.Key == "SwapKey");
 
         Play.Run("type <");
         Assert.Equal("1", player.m_customData["syvario_row"]);
@@ -75,7 +72,7 @@ public class SwapTests
         }
         finally
         {
-            swapKey.SetSerializedValue("Less");
+            Start.Setting("SwapKey").SetSerializedValue("Less");
         }
     }
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using UnityEngine;
 using Xunit;
 
 // The game is static state: one test at a time.
@@ -52,13 +51,5 @@ internal static class Play
         Player player = NewGame();
         Run("spawn", "globalkey defeated_gdking", "coins 2000", "buy Second Hotbar");
         return player;
-    }
-
-    internal static void Frames(int count)
-    {
-        for (int i = 0; i < count; i++)
-        {
-            Engine.Frame();
-        }
     }
 }
