@@ -332,7 +332,7 @@ internal static class HotbarIndicator
             var box = MakeImage("Key" + s_caps.Count, s_keysRect!);
 
             var label = new GameObject("KeyText", typeof(RectTransform));
-            label.transform.SetParent(((Graphic)box).rectTransform, false);
+            label.transform.SetParent(box.rectTransform, false);
             // The label stays inactive while the text component is set up and is activated once
             // configured.
             label.SetActive(false);
@@ -418,7 +418,6 @@ internal static class HotbarIndicator
         float sizeUnits, float thicknessUnits, float roundness, Color frame, Color fill)
     {
         const int size = 128;
-        float border = RoundBorder;
         // Roundness 1 gives a radius of half the texture (64 px), so the shape becomes a circle.
         float baseRadius = Mathf.Clamp01(roundness) * 0.5f * size;
         // Thickness is converted from UI units to texture pixels relative to the square size: 2
@@ -429,12 +428,12 @@ internal static class HotbarIndicator
         {
             for (int px = 0; px < size; px++)
             {
-                float qx = px + 0.5f - border;
-                float qy = py + 0.5f - border;
+                float qx = px + 0.5f - RoundBorder;
+                float qy = py + 0.5f - RoundBorder;
                 // Rounded-box signed distance: negative inside, positive outside, measured from
                 // the texture centre at RoundBorder (64 = 128 / 2).
-                float dx = Mathf.Abs(qx) - (border - baseRadius);
-                float dy = Mathf.Abs(qy) - (border - baseRadius);
+                float dx = Mathf.Abs(qx) - (RoundBorder - baseRadius);
+                float dy = Mathf.Abs(qy) - (RoundBorder - baseRadius);
                 float distance = Mathf.Sqrt(Mathf.Max(dx, 0f) * Mathf.Max(dx, 0f) + Mathf.Max(dy, 0f) * Mathf.Max(dy, 0f))
                     + Mathf.Min(Mathf.Max(dx, dy), 0f) - baseRadius;
                 // One pixel of antialiasing: full coverage at distance -0.5, none at +0.5.

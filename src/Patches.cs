@@ -56,9 +56,7 @@ namespace SyvaRio
             // Always exactly eight entries, one per column; a column with no item yields null.
             for (int column = 0; column < 8; column++)
             {
-                // Copy of the loop variable so the lambda matches against this column's value.
-                int target = column;
-                bar.Add(items.FirstOrDefault(item => item.m_gridPos.x == target));
+                bar.Add(items.FirstOrDefault(item => item.m_gridPos.x == column));
             }
             __result = bar;
             return false;
