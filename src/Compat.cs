@@ -285,7 +285,7 @@ namespace SyvaRio
             if (barActive)
             {
                 // Exactly one row: the second bar occupies a single inventory row.
-                __result += 1;
+                __result += DualHotbarPlugin.ExtraRows;
             }
         }
 

@@ -13,7 +13,7 @@ namespace SyvaRio
         static void Postfix(HotkeyBar __instance, Player player)
         {
             // Bars not named "HotKeyBar" take the indicator's inactive path.
-            if (__instance.name != "HotKeyBar")
+            if (__instance.name != HotbarIndicator.MainBarName)
             {
                 HotbarIndicator.RemoveClone(__instance);
                 return;
