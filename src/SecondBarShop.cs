@@ -62,8 +62,6 @@ namespace SyvaRio
         }
 
         // The shipped PNG, with a procedural fallback if the file is missing.
-        const string IconResource = "second_bar.png";
-
         static Sprite BuildIcon()
         {
             Texture2D texture = null;
